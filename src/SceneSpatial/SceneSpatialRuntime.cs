@@ -1,0 +1,1 @@
+namespace VContainerFramework.Framework.SceneSpatial {}
