@@ -98,6 +98,8 @@ namespace VContainerFramework.Framework
         {
             Session session = new Session() { IpPort = c.IpPort };
             session.Awake(net, c);
+            // A Close or ReadWrite event ends the channel, and with it the session.
+            c.SetTerminalHandler(session.Dispose);
             return session;
         }
 
