@@ -97,7 +97,7 @@ namespace VContainerFramework.Framework
 
                 // The asset is released only after decoding. If decoding throws, the release step
                 // is never reached.
-                DoLoad(configType, info.Asset.bytes);
+                DoLoad(configType, ((TextAsset)info.Asset).bytes);
                 MarkLoaded(path);
                 info.Release(true);
             }
@@ -123,7 +123,7 @@ namespace VContainerFramework.Framework
                     return;
                 }
 
-                DoLoad(configType, info.Asset.bytes);
+                DoLoad(configType, ((TextAsset)info.Asset).bytes);
                 MarkLoaded(path);
                 info.Release(true);
             }

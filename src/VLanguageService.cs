@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using VAssetSystem;
+using static VContainerFramework.Framework.VAssetSystem;
 using VContainerFramework.Core;
 
 namespace VContainerFramework.Framework

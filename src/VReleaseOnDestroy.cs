@@ -1,5 +1,5 @@
 using UnityEngine;
-using VAssetSystem;
+using static VContainerFramework.Framework.VAssetSystem;
 
 namespace VContainerFramework.Framework
 {

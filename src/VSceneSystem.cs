@@ -289,7 +289,7 @@ namespace VContainerFramework.Framework
                     {
                         if (_uiSystem != null)
                         {
-                            await _uiSystem.CloseOwnedByScopeAsync(previousScope, forceClose: true);
+                            await _uiSystem.CloseOwnedByScopeAsync(previousScope, immediate: true);
                         }
                     }
                     catch (Exception ex)
@@ -453,7 +453,7 @@ namespace VContainerFramework.Framework
                 {
                     try
                     {
-                        await _uiSystem.CloseOwnedByScopeAsync(candidateScene.Scope, forceClose: true);
+                        await _uiSystem.CloseOwnedByScopeAsync(candidateScene.Scope, immediate: true);
                     }
                     catch (Exception cleanupEx)
                     {

@@ -103,7 +103,7 @@ namespace VContainerFramework.Framework
 
             if (ParentUISystem is VUISystem system)
             {
-                system.HandleExternalLifecycleEnd(this, externalDeactivation: true);
+                system.HandleExternalLifecycleEnd(this, destroyInactiveObject: true);
             }
         }
 

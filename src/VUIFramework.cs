@@ -3,7 +3,6 @@ using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using VContainerFramework.Core;
-using VContainerFramework.Core.Inject;
 
 namespace VContainerFramework.Framework
 {

@@ -97,6 +97,20 @@ namespace VContainerFramework.Framework
         public event Action<VUIBase> OnUIOpened;
         public event Action<VUIBase> OnUIClosed;
 
+        /// <summary>
+        /// Opens start under the root scope until a scene sets its own; every VUIType has its
+        /// list from here on.
+        /// </summary>
+        public VUISystem(IVAssetSystem assetSystem, IVEventSystem eventSystem, LifetimeScope rootScope)
+        {
+            _assetSystem = assetSystem;
+            _eventSystem = eventSystem;
+            _rootScope = rootScope;
+            _parentScope = rootScope;
+            foreach (VUIType type in Enum.GetValues(typeof(VUIType)))
+                _activeUIs[type] = new List<VUIBase>();
+        }
+
         public void SetParentScope(LifetimeScope scope)
         {
             if (scope == null) throw new ArgumentNullException(nameof(scope));
@@ -840,7 +854,7 @@ namespace VContainerFramework.Framework
 
         public async Task CloseTop(VUIType uiType, bool immediate = false)
         {
-            // Throws if no list exists for this type; the lists are not created in the code shown.
+            // The constructor creates a list for every VUIType.
             var list = _activeUIs[uiType];
             if (list.Count > 0)
             {
