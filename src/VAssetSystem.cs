@@ -829,7 +829,7 @@ namespace VContainerFramework.Framework {
         }
 
         // 回收 RecycleBin 中过期的无引用 AB 包
-        private void ProcessRecycleBin() {
+        internal void ProcessRecycleBin() {
             if (!_recycleDirty) { return; }
 
             float now = Time.realtimeSinceStartup;

@@ -128,6 +128,7 @@ namespace GameServer
         /// <summary>Stops listening and drops every connection.</summary>
         public void Dispose()
         {
+            if (stop.IsCancellationRequested) return;
             stop.Cancel();
             tcp.Stop();
             web.Stop();

@@ -96,14 +96,19 @@ namespace UnityEngine
             GUI.BeginFrame();
             foreach (var behaviour in Behaviours()) Lifecycle.CallIfActive(behaviour, "OnGUI");
 
-            Object[] doomed;
-            lock (s_destroyQueue)
+            // What an OnDestroy destroys in turn goes in the same frame.
+            while (true)
             {
-                doomed = s_destroyQueue.ToArray();
-                s_destroyQueue.Clear();
-            }
+                Object[] doomed;
+                lock (s_destroyQueue)
+                {
+                    doomed = s_destroyQueue.ToArray();
+                    s_destroyQueue.Clear();
+                }
 
-            foreach (var obj in doomed) obj.DestroyNow();
+                if (doomed.Length == 0) break;
+                foreach (var obj in doomed) obj.DestroyNow();
+            }
         }
 
         public static void RunFrames(int count)
@@ -395,6 +400,12 @@ namespace UnityEngine
         public static string streamingAssetsPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "persistent");
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        public static event LogCallback logMessageReceived;
+
+        internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, string.Empty, type);
     }
 
     public enum RuntimePlatform
@@ -403,11 +414,29 @@ namespace UnityEngine
         WebGLPlayer = 17
     }
 
+    public enum LogType
+    {
+        Error,
+        Assert,
+        Warning,
+        Log,
+        Exception
+    }
+
+    /// <summary>Writes to the console, errors to stderr, and raises Application.logMessageReceived.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
+        public static void Log(object message) => Write(LogType.Log, Convert.ToString(message));
+        public static void LogWarning(object message) => Write(LogType.Warning, Convert.ToString(message));
+        public static void LogError(object message) => Write(LogType.Error, Convert.ToString(message));
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception.ToString());
+
+        private static void Write(LogType type, string text)
+        {
+            if (type == LogType.Log) Console.WriteLine(text);
+            else if (type == LogType.Warning) Console.WriteLine("Warning: " + text);
+            else Console.Error.WriteLine(type + ": " + text);
+            Application.RaiseLog(text, type);
+        }
     }
 }
