@@ -33,8 +33,7 @@ public static class Program
             Player.Frame();
         }
 
-        UnityEngine.Object.Destroy(launch);
-        Player.Frame();
+        Player.Quit();
         return 0;
     }
 }

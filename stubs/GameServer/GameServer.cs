@@ -132,7 +132,7 @@ namespace GameServer
             stop.Cancel();
             tcp.Stop();
             web.Stop();
-            foreach (var client in clients.Keys) client.Client.Close(0);
+            foreach (var client in clients.Keys) client.Dispose();
         }
     }
 

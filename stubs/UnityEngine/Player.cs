@@ -39,8 +39,12 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(s_context);
             if (Application.isPlaying) return;
             Application.isPlaying = true;
-            s_clock.Start();
-            AppDomain.CurrentDomain.AssemblyLoad += (_, e) => s_context.Post(_ => RunInitializers(e.LoadedAssembly), null);
+            if (!s_clock.IsRunning)
+            {
+                s_clock.Start();
+                AppDomain.CurrentDomain.AssemblyLoad += (_, e) => s_context.Post(_ => RunInitializers(e.LoadedAssembly), null);
+            }
+
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies()) RunInitializers(assembly);
         }
 
@@ -96,7 +100,12 @@ namespace UnityEngine
             GUI.BeginFrame();
             foreach (var behaviour in Behaviours()) Lifecycle.CallIfActive(behaviour, "OnGUI");
 
-            // What an OnDestroy destroys in turn goes in the same frame.
+            DestroyQueued();
+        }
+
+        /// <summary>What an OnDestroy destroys in turn goes in the same frame.</summary>
+        private static void DestroyQueued()
+        {
             while (true)
             {
                 Object[] doomed;
@@ -109,6 +118,17 @@ namespace UnityEngine
                 if (doomed.Length == 0) break;
                 foreach (var obj in doomed) obj.DestroyNow();
             }
+        }
+
+        /// <summary>Ends the run: every object in the hierarchy is destroyed; a later Start plays anew.</summary>
+        public static void Quit()
+        {
+            GameObject[] roots;
+            lock (Object.Live) { roots = Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.isPrefab).ToArray(); }
+            foreach (var root in roots) root.DestroyNow();
+            DestroyQueued();
+            Application.isPlaying = false;
+            s_initialized.Clear();
         }
 
         public static void RunFrames(int count)

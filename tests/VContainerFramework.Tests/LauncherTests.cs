@@ -43,8 +43,7 @@ namespace VContainerFramework.Tests
         public void Dispose()
         {
             Application.logMessageReceived -= OnLog;
-            UnityEngine.Object.Destroy(GameObject);
-            Player.Frame();
+            Player.Quit();
         }
     }
 

@@ -28,6 +28,9 @@ namespace VContainerFramework.Tests
 
     public class NetworkTests
     {
+        /// <summary>These run off the player: a thread that played frames keeps its context.</summary>
+        public NetworkTests() => System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+
         internal static async Task<object[]> Wait(VContainerFramework.Core.Event events, NetEventDef eventType)
         {
             var done = new TaskCompletionSource<object[]>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -90,8 +93,8 @@ namespace VContainerFramework.Tests
 
                 peer.Close();
                 Assert.IsType<string>((await readWrite)[0]);
-                Assert.True(session.IsDisposed);
-                Assert.Null(proxy.Get(session.IpPort));
+                // The session's cleanup runs on the channel's thread right after the event.
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => session.IsDisposed && proxy.Get(session.IpPort) == null, 5000));
                 Assert.Empty(dispatcher.Received);
             }
             finally

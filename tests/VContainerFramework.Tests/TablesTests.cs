@@ -13,9 +13,9 @@ namespace VContainerFramework.Tests
     {
         private static byte[] Str(string s) => BitConverter.GetBytes(Encoding.UTF8.GetByteCount(s)).Concat(Encoding.UTF8.GetBytes(s)).ToArray();
 
-        private static byte[] StageRow(long id, string path, string panelClass, int layer) =>
+        internal static byte[] StageRow(long id, string path, string panelClass, int layer, int alreadyOpen = 2, bool usePool = true, bool showLoading = false) =>
             BitConverter.GetBytes(id).Concat(Str(path)).Concat(Str(panelClass)).Concat(BitConverter.GetBytes(layer))
-                .Concat(BitConverter.GetBytes(2)).Concat(new byte[] { 1, 0 }).ToArray();
+                .Concat(BitConverter.GetBytes(alreadyOpen)).Concat(new byte[] { (byte)(usePool ? 1 : 0), (byte)(showLoading ? 1 : 0) }).ToArray();
 
         /// <summary>The table layout VConfigSystem reads: key array, key-layered rows, 0xDC on even bytes.</summary>
         internal static byte[] ConfigTable(params byte[][] rows)
