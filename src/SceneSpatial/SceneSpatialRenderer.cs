@@ -201,7 +201,6 @@ namespace VContainerFramework.Framework.SceneSpatial
             _initialized = true;
             // The load radius may already be complete, and in that case Ready fires on the next
             // LateUpdate through TryBecomeReady.
-            _ready = _streamer.IsLoadRadiusReady;
             error = null;
             return true;
         }

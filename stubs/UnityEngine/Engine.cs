@@ -130,30 +130,8 @@ namespace UnityEngine
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
-    public class Shader : Object
-    {
-        public static Shader Find(string shaderName)
-        {
-            lock (Live) { return Live.OfType<Shader>().FirstOrDefault(s => !s.destroyed && s.name == shaderName); }
-        }
-    }
-
     public class AudioListener : Behaviour
     {
-    }
-
-    public class Camera : Behaviour
-    {
-        public static Camera main
-        {
-            get
-            {
-                lock (Live)
-                {
-                    return Live.OfType<Camera>().FirstOrDefault(c => !c.destroyed && c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera"));
-                }
-            }
-        }
     }
 }
 
@@ -172,20 +150,5 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name) => new Scene { name = name };
 
         public static AsyncOperation UnloadSceneAsync(Scene scene) => null;
-    }
-}
-
-namespace UnityEngine
-{
-    public class Material : Object
-    {
-    }
-
-    public class Mesh : Object
-    {
-    }
-
-    public class ComputeShader : Object
-    {
     }
 }

@@ -28,6 +28,7 @@ namespace UnityEngine.Rendering
 
     public enum GraphicsDeviceType
     {
+        Direct3D11 = 2,
         OpenGLES3 = 11,
         Metal = 16,
         OpenGLCore = 17,
@@ -50,9 +51,13 @@ namespace UnityEngine.Rendering.Universal
 {
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
+        public bool supportsMainLightShadows { get; set; } = true;
+        public bool supportsAdditionalLightShadows { get; set; }
+        public float shadowDistance { get; set; } = 50f;
     }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
+        public bool renderShadows = true;
     }
 }
