@@ -41,7 +41,7 @@ namespace VContainerFramework.Tests
             deps[bundle] = dependencies ?? Array.Empty<string>();
             foreach (var o in objects)
             {
-                var path = o.GetType().GetProperty("path")?.GetValue(o) as string;
+                var path = o is IDictionary<string, object> d ? d["path"] as string : o.GetType().GetProperty("path")?.GetValue(o) as string;
                 if (path != null) assetToBundle[path] = bundle;
             }
 
