@@ -108,7 +108,7 @@ namespace VContainerFramework.Tests
             {
                 foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsInitOnly || (field.Attributes & FieldAttributes.NotSerialized) != 0 || typeof(Delegate).IsAssignableFrom(field.FieldType) ||
+                    if (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(field.FieldType) ||
                         !(field.IsPublic || field.IsDefined(typeof(SerializeField)))) continue;
                     fields[field.Name] = Describe(field.GetValue(target));
                 }
