@@ -19,14 +19,8 @@ namespace VContainerFramework.Framework {
 
             float lastProgress = 0f;
             void Report(float value) => ReportProgress(ref lastProgress, onProgress, value);
-            var deps = await LoadDependenciesAsync(abName, Report);
-            if (deps == null) { return null; }
-
-            var bundleInfo = await LoadBundleAsync(abName, p => Report(DEP_WEIGHT + AB_WEIGHT * p));
-            if (bundleInfo == null) {
-                ReleaseAcquiredDependencies(deps, deps.Length, true);
-                return null;
-            }
+            var (bundleInfo, deps) = await LoadBundleGraphAsync(abName, Report);
+            if (bundleInfo == null) { return null; }
 
             var request = bundleInfo.Bundle.LoadAssetAsync(path, GetAssetType<T>());
             await AwaitAsyncOp(request, 30f, "加载资源，路径=" + path);
@@ -65,14 +59,8 @@ namespace VContainerFramework.Framework {
         private async Task<BundleLoadLease> LoadABAllAsync<T>(string abName, List<T> results, Action<float> onProgress = null) where T : Object {
             float lastProgress = 0f;
             void Report(float value) => ReportProgress(ref lastProgress, onProgress, value);
-            var deps = await LoadDependenciesAsync(abName, Report);
-            if (deps == null) { return null; }
-
-            var bundleInfo = await LoadBundleAsync(abName, p => Report(DEP_WEIGHT + AB_WEIGHT * p));
-            if (bundleInfo == null) {
-                ReleaseAcquiredDependencies(deps, deps.Length, true);
-                return null;
-            }
+            var (bundleInfo, deps) = await LoadBundleGraphAsync(abName, Report);
+            if (bundleInfo == null) { return null; }
 
             Object[] all;
             lock (_allAssetsCache) { _allAssetsCache.TryGetValue(abName, out all); }
@@ -90,19 +78,27 @@ namespace VContainerFramework.Framework {
             return new BundleLoadLease { AbName = abName, Dependencies = deps };
         }
 
-        /// <summary>Returns the dependency list with one reference taken on each, or null.</summary>
-        private async Task<string[]> LoadDependenciesAsync(string abName, Action<float> report) {
+        /// <summary>
+        /// Loads the dependencies, then the bundle, taking one reference on each; on failure none is
+        /// held and the bundle info is null.
+        /// </summary>
+        private async Task<(BundleInfo info, string[] deps)> LoadBundleGraphAsync(string abName, Action<float> report) {
             var deps = GetCachedDeps(abName);
             for (int i = 0; i < deps.Length; i++) {
                 int index = i;
                 var dep = await LoadBundleAsync(deps[i], p => report(DEP_WEIGHT * (index + p) / deps.Length));
                 if (dep == null) {
                     ReleaseAcquiredDependencies(deps, i, true);
-                    return null;
+                    return (null, deps);
                 }
             }
             report(DEP_WEIGHT);
-            return deps;
+
+            var info = await LoadBundleAsync(abName, p => report(DEP_WEIGHT + AB_WEIGHT * p));
+            if (info == null) {
+                ReleaseAcquiredDependencies(deps, deps.Length, true);
+            }
+            return (info, deps);
         }
 
         private AssetLoadInfo CreateInfoOrRelease<T>(string path, T asset, string abName, string[] deps) where T : Object {
