@@ -166,8 +166,6 @@ namespace UnityEngine
         {
             lock (Live) { return Live.OfType<Shader>().FirstOrDefault(s => !s.destroyed && s.name == shaderName); }
         }
-
-        public int FindPassTagValue(int passIndex, string tagName) => passIndex;
     }
 
     public class Material : Object
@@ -232,9 +230,7 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetShaderPassEnabled(string passName, bool enabled) { if (enabled) m_DisabledPasses.Remove(passName); else m_DisabledPasses.Add(passName); }
-        public bool GetShaderPassEnabled(string passName) => !m_DisabledPasses.Contains(passName);
         public int FindPass(string passName) => m_Shader == null ? -1 : Array.IndexOf(m_Shader.passNames, passName);
-        public string GetPassName(int pass) => m_Shader.passNames[pass];
 
         public void CopyPropertiesFromMaterial(Material source)
         {
@@ -361,8 +357,6 @@ namespace UnityEngine
 
         public void SetData<T>(List<T> source, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct =>
             SetData(source.ToArray(), managedBufferStartIndex, graphicsBufferStartIndex, count);
-
-        public void GetData(Array destination) => Array.Copy(data ?? Array.CreateInstance(destination.GetType().GetElementType(), count), destination, Math.Min(count, destination.Length));
 
         /// <summary>Stand-in: a copy of what was last set.</summary>
         public Array Contents => data == null ? null : (Array)data.Clone();

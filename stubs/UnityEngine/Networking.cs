@@ -64,7 +64,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public bool isDone => finished;
         public float downloadProgress { get; private set; }
 
@@ -87,16 +86,14 @@ namespace UnityEngine.Networking
                 if (uri.IsFile)
                 {
                     bytes = await Task.Run(() => File.ReadAllBytes(uri.LocalPath), abort.Token).ConfigureAwait(false);
-                    responseCode = 200;
                 }
                 else
                 {
                     using var response = await s_client.GetAsync(uri, abort.Token).ConfigureAwait(false);
-                    responseCode = (long)response.StatusCode;
                     bytes = await response.Content.ReadAsByteArrayAsync(abort.Token).ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)
                     {
-                        Finish(Result.ProtocolError, "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase, bytes);
+                        Finish(Result.ProtocolError, "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase, bytes);
                         return;
                     }
                 }

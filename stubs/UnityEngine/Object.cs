@@ -180,24 +180,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-        {
-            var result = new List<T>();
-            Collect(this, result, includeInactive);
-            return result.ToArray();
-        }
-
-        private static void Collect<T>(GameObject go, List<T> result, bool includeInactive)
-        {
-            if (!includeInactive && !go.activeInHierarchy) return;
-            result.AddRange(go.GetComponents<T>());
-            foreach (var child in go.transform.children.ToArray()) Collect(child.gameObject, result, includeInactive);
-        }
-
         internal GameObject CloneInactive(Dictionary<Object, Object> map)
         {
             var clone = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags };
@@ -253,8 +235,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -328,8 +308,6 @@ namespace UnityEngine
             foreach (var c in coroutines) c.Done = true;
             coroutines.Clear();
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -376,10 +354,6 @@ namespace UnityEngine
             set => localRotation = parentValue == null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
 
-        public Vector3 lossyScale => parentValue == null ? localScale : Vector3.Scale(parentValue.lossyScale, localScale);
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -391,12 +365,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation)
-        {
-            position = newPosition;
-            rotation = newRotation;
-        }
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -429,7 +397,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName || c.gameObject.name == childName);
 

@@ -418,20 +418,12 @@ namespace UnityEngine
     {
         public static bool isPlaying { get; internal set; }
         public static string streamingAssetsPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "persistent");
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
 
         internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, string.Empty, type);
-    }
-
-    public enum RuntimePlatform
-    {
-        LinuxPlayer = 13,
-        WebGLPlayer = 17
     }
 
     public enum LogType
