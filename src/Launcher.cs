@@ -71,10 +71,11 @@ namespace VContainerFramework.Framework
 
         private void Connect()
         {
-            var session = _network?.Create(_endpoint.Host, _endpoint.Port, _endpoint.UseSecureWebSocket);
+            var session = _network?.Create(_endpoint.Host, _endpoint.Port, _endpoint.UseSecureWebSocket, startChannel: false);
             session?.Channel.Events.AddListener(NetEventDef.Connect, args => Debug.Log((int)args[0] == 1
                 ? "[Launcher] connected to " + _endpoint
                 : "[Launcher] connect to " + _endpoint + " failed"));
+            session?.Channel.Start();
         }
 
         private void Update()

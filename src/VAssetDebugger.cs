@@ -135,6 +135,7 @@ namespace VContainerFramework.Framework
         {
             string nextCollect = "-";
             float now = Time.realtimeSinceStartup;
+            float soonest = float.MaxValue;
             for (int i = 0; i < _bundles.Count; i++)
             {
                 // Only packages with a nonzero stamp and no references count as awaiting
@@ -144,9 +145,9 @@ namespace VContainerFramework.Framework
                     // remainSec is read here as a realtimeSinceStartup timestamp, and 8.0f is
                     // subtracted from the time elapsed since it. For example, a stamp of 100 at
                     // now = 105 gives 3.0s. Rows already past the 8 seconds are skipped. When
-                    // several rows qualify, the last one in list order sets the text.
+                    // several rows qualify, the soonest sets the text.
                     float remain = 8.0f - (now - _bundles[i].remainSec);
-                    if (remain > 0) { nextCollect = $"{remain:F1}s"; }
+                    if (remain > 0 && remain < soonest) { soonest = remain; nextCollect = $"{remain:F1}s"; }
                 }
             }
             GUI.Box(new Rect(x, y, w, HEADER_H - 4), "");
@@ -204,9 +205,9 @@ namespace VContainerFramework.Framework
                 GUI.Label(new Rect(rw - 200, ry, 38, ROW_H), b.refs.ToString(), _row);
                 GUI.Label(new Rect(rw - 160, ry, 56, ROW_H), b.gameRefs.ToString(), _row);
                 GUI.Label(new Rect(rw - 102, ry, 30, ROW_H), b.resident ? "✓" : "", _row);
-                // This shows the seconds elapsed since the stamp, not the time left. A zero stamp
-                // leaves the cell blank.
-                string countdown = b.remainSec > 0 ? $"{(Time.realtimeSinceStartup - b.remainSec):F1}s" : "";
+                // This shows the seconds left, as the header does. A zero stamp leaves the cell
+                // blank.
+                string countdown = b.remainSec > 0 ? $"{8.0f - (Time.realtimeSinceStartup - b.remainSec):F1}s" : "";
                 GUI.Label(new Rect(rw - 70, ry, 68, ROW_H), countdown, _row);
             }
             GUI.EndScrollView();

@@ -95,11 +95,16 @@ namespace VContainerFramework.Framework
                     return;
                 }
 
-                // The asset is released only after decoding. If decoding throws, the release step
-                // is never reached.
-                DoLoad(configType, ((TextAsset)info.Asset).bytes);
-                MarkLoaded(path);
-                info.Release(true);
+                // The asset is released whether or not decoding succeeds.
+                try
+                {
+                    DoLoad(configType, ((TextAsset)info.Asset).bytes);
+                    MarkLoaded(path);
+                }
+                finally
+                {
+                    info.Release(true);
+                }
             }
             catch (Exception e)
             {
@@ -123,9 +128,15 @@ namespace VContainerFramework.Framework
                     return;
                 }
 
-                DoLoad(configType, ((TextAsset)info.Asset).bytes);
-                MarkLoaded(path);
-                info.Release(true);
+                try
+                {
+                    DoLoad(configType, ((TextAsset)info.Asset).bytes);
+                    MarkLoaded(path);
+                }
+                finally
+                {
+                    info.Release(true);
+                }
             }
             catch (Exception e)
             {

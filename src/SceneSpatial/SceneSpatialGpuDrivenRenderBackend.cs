@@ -1521,10 +1521,9 @@ namespace VContainerFramework.Framework.SceneSpatial
 
                             var partLocalToWorld =
                                 localToWorld * part.LocalToRoot;
-                            // The sphere uses the instance transform, not partLocalToWorld.
                             var worldBounds = CreateWorldBoundingSphere(
                                 part.LocalBounds,
-                                localToWorld);
+                                partLocalToWorld);
                             builder.Add(new GpuInstanceData
                             {
                                 LocalToWorld = partLocalToWorld,

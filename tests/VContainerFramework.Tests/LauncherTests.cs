@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using GameServer;
 using UnityEngine;
 using VContainer;
@@ -75,6 +77,17 @@ namespace VContainerFramework.Tests
 
             Assert.True(proxy.IsDisposed);
             Assert.Null(LaunchObject.Find("[VUIRoot]"));
+
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            // The refusal sometimes lands inside the channel's Start, so a listener added after it misses it; a few launches catch that.
+            for (int launches = 0; launches < 15; launches++)
+            {
+                using var launch = new LaunchObject(s => (s.serverPort, s.serverProtocol) = (port, NetworkProtocol.TCP));
+                Player.RunUntil(() => launch.Logs.Contains("[Launcher] connect to 127.0.0.1:" + port + " failed"), 5f);
+            }
         }
 
         [Fact]

@@ -36,7 +36,8 @@ namespace VContainerFramework.Tests
             var full = ConfigTable(rows);
             var cut = full.Take(full.Length - 5).ToArray();
             var files = new TestBundles()
-                .Add("config.ab", null, TestBundles.Text("Assets/Config/Stage.bytes", full), TestBundles.Text("Assets/Config/StageCut.bytes", cut))
+                .Add("config.ab", null, TestBundles.Text("Assets/Config/Stage.bytes", full), TestBundles.Text("Assets/Config/StageCut.bytes", cut),
+                    TestBundles.Text("Assets/Config/StageBad.bytes", new byte[] { 1, 2, 3 }))
                 .Write();
             var assets = files.CreateAssetSystem();
             Player.Run(assets.InitializeAsync);
@@ -65,6 +66,14 @@ namespace VContainerFramework.Tests
             var missing = new VConfigSystem(assets);
             missing.RegisterConfig<StageConfig>("Assets/Config/None.bytes");
             Assert.Null(missing.GetAllConfigs<StageConfig>());
+
+            // A table that fails to decode still gives its asset back, sync and async.
+            var bad = new VConfigSystem(assets);
+            bad.RegisterConfig<StageConfig>("Assets/Config/StageBad.bytes");
+            Assert.Null(bad.GetAllConfigs<StageConfig>());
+            Player.Run(bad.LoadAllConfigsAsync);
+            Assert.False(bad.IsConfigLoaded<StageConfig>());
+            Assert.Empty(assets.GetAssetDebugInfo());
         }
 
         [Fact]

@@ -203,8 +203,9 @@ namespace VContainerFramework.Tests
         {
             Player.Quit();
             using var launch = Launch();
-            var assets = launch.Resolve<IVAssetSystem>();
-            Player.Run(() => assets.LoadAsync<GameObject>(PopupPath));
+            var assets = launch.Resolve<VAssetSystem>();
+            var popup = Player.Run(() => assets.LoadAsync<GameObject>(PopupPath));
+            var table = Player.Run(() => assets.LoadAsync<TextAsset>(StagePath));
             Player.Frame();
             Assert.DoesNotContain(PopupPath, GUI.Drawn);
             Input.PressKey(KeyCode.F12);
@@ -215,6 +216,27 @@ namespace VContainerFramework.Tests
             int bundle = drawn.IndexOf("ui.ab");
             Assert.True(bundle < asset);
             Assert.Equal(new[] { "ui.ab", "1", "1" }, drawn.Skip(bundle).Take(3));
+
+            // Two bundles wait to be recycled: the one listed first goes soonest.
+            var order = assets.GetBundleDebugInfo().Select(b => b.abName).ToList();
+            var waiting = new[] { ("ui.ab", popup), ("config.ab", table) }.OrderBy(w => order.IndexOf(w.Item1)).ToArray();
+            Player.FixedDeltaTime = 1f;
+            try
+            {
+                waiting[0].Item2.Release(false);
+                Player.RunFrames(3);
+                waiting[1].Item2.Release(false);
+                Player.Frame();
+            }
+            finally
+            {
+                Player.FixedDeltaTime = 0f;
+            }
+
+            drawn = GUI.Drawn;
+            Assert.Contains(drawn, d => d.Contains("下次回收: 4.0s "));
+            Assert.Equal("4.0s", drawn[drawn.IndexOf(waiting[0].Item1) + 4]);
+            Assert.Equal("7.0s", drawn[drawn.IndexOf(waiting[1].Item1) + 4]);
         }
 
         [Fact]

@@ -205,7 +205,10 @@ namespace VContainerFramework.Tests
                 var indirect = submitted.Where(s => s.Kind == "RenderMeshIndirect").ToList();
                 Assert.All(indirect, d => Assert.Equal(0, d.Params.layer));
                 var lod0 = indirect.Single(d => d.Params.material.name.StartsWith("RockMat") && ((uint[])d.Arguments.Contents)[0] == 36);
-                Assert.Equal(3, ((GraphicsBuffer)lod0.Values[SceneSpatialGpuDrivenRenderBackend.InstancesBufferName]).Contents.Cast<object>().Count(r => !r.Equals(Activator.CreateInstance(r.GetType()))));
+                var records = ((GraphicsBuffer)lod0.Values[SceneSpatialGpuDrivenRenderBackend.InstancesBufferName]).Contents.Cast<object>().Where(r => !r.Equals(Activator.CreateInstance(r.GetType()))).ToList();
+                Assert.Equal(3, records.Count);
+                // The culling sphere sits where the part is drawn: one unit above its root, scaled by 2.
+                Assert.All(records, r => Assert.Equal(2f, ((Vector4)r.GetType().GetField("Bounds").GetValue(r)).y, 3));
                 Assert.Equal(new uint[] { 12, 0, 36, 8, 0 }, (uint[])indirect.Single(d => d != lod0).Arguments.Contents);
 
                 var instanced = submitted.Where(s => s.Kind == "RenderMeshInstanced").ToList();
