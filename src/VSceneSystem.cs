@@ -251,9 +251,11 @@ namespace VContainerFramework.Framework
                 TrackLoadingCandidate(loadGeneration, candidateScene, candidateRoot);
                 EnsureLoadActive(loadGeneration, sceneId);
                 candidateScene.SceneId = sceneId;
+                var progressScene = candidateScene;
                 candidateScene.ProgressReporter = progress =>
                 {
                     OnSceneProgress?.Invoke(sceneId, progress);
+                    progressScene.OnLoadingProgress(progress);
                 };
 
                 await _transition!.FadeOut(config.FadeOut);

@@ -24,6 +24,7 @@ namespace VContainerFramework.Framework
         private CanvasGroup _canvasGroup;
         private RectTransform _rectTransform;
         private Coroutine _animCoroutine;
+        private Vector2 _restingPosition;
         private VUISafeArea _safeArea;
 
         public event Action OnOpened;
@@ -311,7 +312,7 @@ namespace VContainerFramework.Framework
 
             // The resting position is captured before the offset, and each slide animates back to
             // it. For example, on a 1080-wide screen SlideFromLeft starts at x = -1080.
-            Vector2 startPos = _rectTransform.anchoredPosition;
+            Vector2 startPos = _restingPosition = _rectTransform.anchoredPosition;
 
             switch (_animationType)
             {
@@ -372,12 +373,12 @@ namespace VContainerFramework.Framework
                     // The exit side depends on the current sign of x, so a window resting at x = 0
                     // always exits to the left (or down, for the vertical cases) whichever side it
                     // entered from.
-                    yield return AnimateSlide(startPos, new Vector2(startPos.x > 0 ? Screen.width : -Screen.width, startPos.y), _closeAnimDuration);
+                    yield return AnimateSlide(startPos, new Vector2(startPos.x > 0 ? Screen.width : -Screen.width, startPos.y), _closeAnimDuration, fadeOut: true);
                     break;
 
                 case AnimationType.SlideFromTop:
                 case AnimationType.SlideFromBottom:
-                    yield return AnimateSlide(startPos, new Vector2(startPos.x, startPos.y > 0 ? Screen.height : -Screen.height), _closeAnimDuration);
+                    yield return AnimateSlide(startPos, new Vector2(startPos.x, startPos.y > 0 ? Screen.height : -Screen.height), _closeAnimDuration, fadeOut: true);
                     break;
 
                 default:
@@ -385,6 +386,9 @@ namespace VContainerFramework.Framework
                     break;
             }
 
+            // Hidden now, the window goes back to the resting position its open captured, so a
+            // pooled one reopens on screen.
+            _rectTransform.anchoredPosition = _restingPosition;
             FinishClose();
         }
 
@@ -405,7 +409,7 @@ namespace VContainerFramework.Framework
             _canvasGroup.alpha = to;
         }
 
-        private IEnumerator AnimateSlide(Vector2 from, Vector2 to, float duration)
+        private IEnumerator AnimateSlide(Vector2 from, Vector2 to, float duration, bool fadeOut = false)
         {
             float elapsed = 0f;
             while (elapsed < duration)
@@ -416,9 +420,9 @@ namespace VContainerFramework.Framework
 
                 if (_canvasGroup != null)
                 {
-                    // Alpha follows the curve value, so on a slide-out it rises toward 1 instead
-                    // of fading, and the window ends fully opaque.
-                    _canvasGroup.alpha = t;
+                    // Alpha follows the curve value: it rises toward 1 on a slide-in and falls
+                    // toward 0 on a slide-out.
+                    _canvasGroup.alpha = fadeOut ? 1f - t : t;
                 }
 
                 yield return null;
@@ -427,7 +431,7 @@ namespace VContainerFramework.Framework
 
             if (_canvasGroup != null)
             {
-                _canvasGroup.alpha = 1f;
+                _canvasGroup.alpha = fadeOut ? 0f : 1f;
             }
         }
 

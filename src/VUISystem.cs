@@ -643,6 +643,7 @@ namespace VContainerFramework.Framework
                 ui = pool.Pop();
                 ui.gameObject.SetActive(true);
                 ui.transform.SetParent(GetLayerRoot(viewType, config), false);
+                ui.transform.SetAsLastSibling();
                 ui.OnPoolGet();
             }
             else

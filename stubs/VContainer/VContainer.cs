@@ -1,4 +1,5 @@
-// Small working replacement of the VContainer DI library: constructors are really injected,
+// Small working replacement of the VContainer DI library: constructors are really injected, then
+// [Inject] fields, properties and methods of what it constructs or was given as a component,
 // registrations live in a builder, a LifetimeScope (a MonoBehaviour) builds its container in Awake
 // through a virtual Configure, child scopes resolve through their parent, and a scope disposes
 // what it created.
@@ -51,6 +52,7 @@ namespace VContainer
         internal readonly Type ImplementationType;
         internal readonly Lifetime Lifetime;
         internal readonly object Instance;
+        internal bool InjectOnBuild;
         internal readonly List<Type> InterfaceTypes = new List<Type>();
         internal readonly Dictionary<Type, object> Parameters = new Dictionary<Type, object>();
 
@@ -97,7 +99,7 @@ namespace VContainer
 
         public RegistrationBuilder RegisterInstance<T>(T instance) => Add(new RegistrationBuilder(typeof(T), Lifetime.Singleton, instance));
 
-        public RegistrationBuilder RegisterComponent<T>(T component) => Add(new RegistrationBuilder(typeof(T), Lifetime.Singleton, component));
+        public RegistrationBuilder RegisterComponent<T>(T component) => Add(new RegistrationBuilder(typeof(T), Lifetime.Singleton, component) { InjectOnBuild = true });
 
         private RegistrationBuilder Add(RegistrationBuilder registration)
         {
@@ -125,6 +127,8 @@ namespace VContainer
                 var types = registration.InterfaceTypes.Count > 0 ? registration.InterfaceTypes : new List<Type> { registration.ImplementationType };
                 foreach (var type in types) registrations[type] = registration;
             }
+
+            foreach (var registration in builder.Registrations.Where(r => r.InjectOnBuild)) Inject(registration.Instance);
         }
 
         public object Resolve(Type type, object key = null)
@@ -175,6 +179,7 @@ namespace VContainer
                     ?? throw new VContainerException(type, $"Type does not found injectable constructor, type: {type}");
                 var arguments = constructor.GetParameters().Select(p => Argument(registration, p)).ToArray();
                 object instance = constructor.Invoke(arguments);
+                Inject(instance);
                 if (instance is IDisposable disposable) created.Add(disposable);
                 return instance;
             }
@@ -185,6 +190,23 @@ namespace VContainer
             finally
             {
                 resolving.Remove(type);
+            }
+        }
+
+        /// <summary>Fills [Inject] fields, then properties, then calls [Inject] methods, base type first.</summary>
+        private void Inject(object instance)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            var types = new List<Type>();
+            for (var t = instance.GetType(); t != null && t != typeof(object); t = t.BaseType) types.Insert(0, t);
+            foreach (var type in types)
+            {
+                foreach (var field in type.GetFields(flags).Where(f => f.IsDefined(typeof(InjectAttribute)))) field.SetValue(instance, Resolve(field.FieldType));
+                foreach (var property in type.GetProperties(flags).Where(p => p.IsDefined(typeof(InjectAttribute)))) property.SetValue(instance, Resolve(property.PropertyType));
+                foreach (var method in type.GetMethods(flags).Where(m => m.IsDefined(typeof(InjectAttribute))))
+                {
+                    method.Invoke(instance, method.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
+                }
             }
         }
 

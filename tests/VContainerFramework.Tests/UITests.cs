@@ -20,7 +20,7 @@ namespace VContainerFramework.Tests
 
         private static TestBundles Files() => new TestBundles()
             .Add("ui.ab", null,
-                TestBundles.Prefab(LoginPath, TestBundles.Component(typeof(LoginPanel)), TestBundles.Component(typeof(CanvasGroup))),
+                TestBundles.Prefab(LoginPath, TestBundles.Component(typeof(LoginPanel), new { _animationType = "SlideFromLeft" }), TestBundles.Component(typeof(CanvasGroup))),
                 TestBundles.Prefab(PopupPath, TestBundles.Component(typeof(ConfirmPopup)), TestBundles.Component(typeof(Canvas), new { sortingOrder = 5 })),
                 TestBundles.Prefab(BattlePath, TestBundles.Component(typeof(LobbyScene), new { Label = "battle" })))
             .Add("config.ab", null, TestBundles.Text(StagePath, TablesTests.ConfigTable(
@@ -70,6 +70,8 @@ namespace VContainerFramework.Tests
                 var presenter = login.Presenter;
                 Assert.True(presenter.Initialized);
                 Assert.Same(ui, presenter.UISystem);
+                Assert.Same(launch.Resolve<IVAssetSystem>(), login.Assets);
+                Assert.Same(launch.Resolve<ISceneSystem>(), presenter.Scenes);
 
                 await ui.CloseAsync(VUIStageId.LoginPanel);
                 Assert.False(ui.IsOpen<LoginPanel>());
@@ -132,11 +134,24 @@ namespace VContainerFramework.Tests
                 Assert.True(first == null);
 
                 ui.RegisterUI(VUIStageId.LoginPanel, Login((int)VUIAlreadyOpen.Refresh, usePool: true));
-                await ui.CloseAsync<LoginPanel>();
+                var closing = ui.CloseAsync<LoginPanel>();
+                var alphas = new List<float>();
+                while (!closing.IsCompleted)
+                {
+                    alphas.Add(second.GetComponent<CanvasGroup>().alpha);
+                    await Task.Yield();
+                }
+
+                // The slide-out fades toward 0; the pooled view then reopens in front and on screen.
+                Assert.Equal(alphas.OrderByDescending(a => a), alphas);
                 Assert.True(second != null && !second.gameObject.activeSelf);
+                new GameObject("Later").transform.SetParent(second.transform.parent, false);
                 await ui.OpenAsync(VUIStageId.LoginPanel);
+                while (second.IsAnimating) await Task.Yield();
                 Assert.Same(second, ui.GetUI<LoginPanel>());
                 Assert.Equal(1, second.PoolGets);
+                Assert.Equal(second.transform.parent.childCount - 1, second.transform.GetSiblingIndex());
+                Assert.Equal(Vector2.zero, second.GetComponent<RectTransform>().anchoredPosition);
             });
 
             Input.PressKey(KeyCode.Escape);
@@ -162,6 +177,8 @@ namespace VContainerFramework.Tests
             {
                 await scenes.LoadAsync("lobby", VSceneData.Create().Set("level", 3));
                 Assert.Equal(3, scenes.GetCurrentScene<LobbyScene>().Entered.Get<int>("level"));
+                Assert.Same(ui, scenes.GetCurrentScene<LobbyScene>().UISystem);
+                Assert.Equal(new[] { 0.5f }, scenes.GetCurrentScene<LobbyScene>().Progress);
                 Assert.Equal(new[] { "loading lobby", "progress lobby 0", "progress lobby 0.5", "progress lobby 1", "loaded lobby" }, events);
                 var fade = UnityEngine.Object.FindObjectOfType<VSceneTransition>();
                 Assert.False(fade.GetComponent<Canvas>().enabled);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using VContainer;
 using VContainerFramework.Framework;
 
 namespace VContainerFramework.Unity
@@ -11,6 +12,7 @@ namespace VContainerFramework.Unity
         public int Refreshes;
         public int PoolGets;
         public LoginPanelPresenter Presenter;
+        [Inject] public IVAssetSystem Assets;
 
         protected override void OnInitialize(VUIParam param) => Param = param;
         public override void Refresh() => Refreshes++;
@@ -23,6 +25,7 @@ namespace VContainerFramework.Unity
         public readonly IVUISystem UISystem;
         public bool Initialized;
         public bool Disposed;
+        [Inject] public ISceneSystem Scenes { get; set; }
 
         public LoginPanelPresenter(LoginPanel view, IVUISystem uiSystem)
         {
@@ -57,6 +60,13 @@ namespace VContainerFramework.Unity
         public static readonly List<string> Log = new List<string>();
         public string Label;
         public VSceneData Entered;
+        public IVUISystem UISystem;
+        public readonly List<float> Progress = new List<float>();
+
+        [Inject]
+        private void Construct(IVUISystem uiSystem) => UISystem = uiSystem;
+
+        public override void OnLoadingProgress(float progress) => Progress.Add(progress);
 
         public override Task OnEnterAsync(VSceneData data)
         {
