@@ -36,8 +36,9 @@ namespace GameServer
         {
             tcp.Start();
             web.Start();
-            _ = AcceptAsync(tcp, EchoFramesAsync);
-            _ = AcceptAsync(web, EchoWebSocketAsync);
+            // The loops run on the pool, not on the caller's synchronization context.
+            _ = Task.Run(() => AcceptAsync(tcp, EchoFramesAsync));
+            _ = Task.Run(() => AcceptAsync(web, EchoWebSocketAsync));
         }
 
         private async Task AcceptAsync(TcpListener listener, Func<NetworkStream, Task> serve)
