@@ -95,16 +95,7 @@ namespace VContainerFramework.Framework
                     return;
                 }
 
-                // The asset is released whether or not decoding succeeds.
-                try
-                {
-                    DoLoad(configType, ((TextAsset)info.Asset).bytes);
-                    MarkLoaded(path);
-                }
-                finally
-                {
-                    info.Release(true);
-                }
+                LoadAndRelease(path, configType, info);
             }
             catch (Exception e)
             {
@@ -128,15 +119,7 @@ namespace VContainerFramework.Framework
                     return;
                 }
 
-                try
-                {
-                    DoLoad(configType, ((TextAsset)info.Asset).bytes);
-                    MarkLoaded(path);
-                }
-                finally
-                {
-                    info.Release(true);
-                }
+                LoadAndRelease(path, configType, info);
             }
             catch (Exception e)
             {
@@ -223,6 +206,20 @@ namespace VContainerFramework.Framework
                     LoadConfig(kv.Value.Path, type);
                     return;
                 }
+            }
+        }
+
+        /// <summary>Decodes the table and releases its asset whether or not decoding succeeds.</summary>
+        private void LoadAndRelease(string path, Type configType, VAssetSystem.AssetLoadInfo info)
+        {
+            try
+            {
+                DoLoad(configType, ((TextAsset)info.Asset).bytes);
+                MarkLoaded(path);
+            }
+            finally
+            {
+                info.Release(true);
             }
         }
 
