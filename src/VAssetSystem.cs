@@ -30,6 +30,7 @@ namespace VContainerFramework.Framework {
         private Dictionary<string, ShaderVariantCollectionInfo> _svcCache = new Dictionary<string, ShaderVariantCollectionInfo>();
 
         private bool _initialized;
+        private TaskCompletionSource<bool> _initializing;
         private bool _useAB;
         private bool _webgl;
         private string _abBasePath;
@@ -108,14 +109,25 @@ namespace VContainerFramework.Framework {
         // ---------------- 初始化 ----------------
         public async Task InitializeAsync() {
             if (_initialized) { return; }
-            if (_useAB) {
-                UpdateBundleLocations();
-                _downloadLimiter = new ConcurrencyLimiter(_webgl ? 2 : 4);
-                await InitManifestAsync();
-            }
+            // A call made while another is still initializing waits for that one.
+            if (_initializing != null) { await _initializing.Task; return; }
+            _initializing = new TaskCompletionSource<bool>();
+            try {
+                if (_useAB) {
+                    UpdateBundleLocations();
+                    _downloadLimiter = new ConcurrencyLimiter(_webgl ? 2 : 4);
+                    await InitManifestAsync();
+                }
 
-            _initialized = true;
-            Debug.Log("VAssetSystem initialized");
+                _initialized = true;
+                Debug.Log("VAssetSystem initialized");
+                _initializing.SetResult(true);
+            } catch (Exception exception) {
+                _initializing.SetException(exception);
+                throw;
+            } finally {
+                _initializing = null;
+            }
         }
 
         private async Task InitManifestAsync() {

@@ -64,6 +64,25 @@ namespace VContainerFramework.Tests
                 Assert.Empty(assets.GetAssetDebugInfo());
                 Assert.DoesNotContain("ui.ab", BundleRefs(assets).Keys);
             });
+
+            // Two loads at startup share one initialization.
+            var startup = files.CreateAssetSystem();
+            int initializations = 0;
+            Application.LogCallback onLog = (text, _, _) => initializations += text == "VAssetSystem initialized" ? 1 : 0;
+            Application.logMessageReceived += onLog;
+            try
+            {
+                Player.Run(async () =>
+                {
+                    var loads = await Task.WhenAll(startup.LoadAsync<TextAsset>(HeroPath), startup.LoadAsync<TextAsset>(HeroPath));
+                    Assert.Same(loads[0], loads[1]);
+                });
+            }
+            finally
+            {
+                Application.logMessageReceived -= onLog;
+            }
+            Assert.Equal(1, initializations);
         }
 
         [Fact]
