@@ -50,18 +50,16 @@ namespace VContainerFramework.Framework
         {
             if (string.IsNullOrEmpty(abName)) return null;
 
-            EnsureDependencyLookup();
             // Returns the list instance held by the lookup, so callers that modify it also change
             // later results.
-            return _dependencyLookup.TryGetValue(abName, out List<string> deps) ? deps : null;
+            return EnsureDependencyLookup().TryGetValue(abName, out List<string> deps) ? deps : null;
         }
 
         public string GetABnameByAssetPath(string assetPath)
         {
             if (string.IsNullOrEmpty(assetPath)) return null;
 
-            EnsureAssetBundleLookup();
-            return _assetBundleLookup.TryGetValue(assetPath, out string abName) ? abName : null;
+            return EnsureAssetBundleLookup().TryGetValue(assetPath, out string abName) ? abName : null;
         }
 
         public void InitMainFestData(string[] keys, string[] values)
@@ -96,15 +94,20 @@ namespace VContainerFramework.Framework
             return _lookupLock;
         }
 
-        private void EnsureDependencyLookup()
+        /// <summary>
+        /// Returns the lookup it found or built, which a concurrent reinit cannot null under the
+        /// caller.
+        /// </summary>
+        private Dictionary<string, List<string>> EnsureDependencyLookup()
         {
             // Double-checked lazy build. The fast path skips the lock once the lookup has been
             // published.
-            if (_dependencyLookup != null) return;
+            var published = _dependencyLookup;
+            if (published != null) return published;
             
             lock (GetLookupLock())
             {
-                if (_dependencyLookup != null) return;
+                if (_dependencyLookup != null) return _dependencyLookup;
                 
                 var lookup = new Dictionary<string, List<string>>(StringComparer.Ordinal);
                 // Unequal array lengths are tolerated. Only the common prefix is used, for example
@@ -122,16 +125,18 @@ namespace VContainerFramework.Framework
                 }
 
                 _dependencyLookup = lookup;
+                return lookup;
             }
         }
 
-        private void EnsureAssetBundleLookup()
+        private Dictionary<string, string> EnsureAssetBundleLookup()
         {
-            if (_assetBundleLookup != null) return;
+            var published = _assetBundleLookup;
+            if (published != null) return published;
             
             lock (GetLookupLock())
             {
-                if (_assetBundleLookup != null) return;
+                if (_assetBundleLookup != null) return _assetBundleLookup;
                 
                 var lookup = new Dictionary<string, string>(StringComparer.Ordinal);
                 // Same prefix rule as the dependency lookup: entries beyond the shorter of key and
@@ -148,6 +153,7 @@ namespace VContainerFramework.Framework
                 }
 
                 _assetBundleLookup = lookup;
+                return lookup;
             }
         }
     }

@@ -86,6 +86,39 @@ namespace VContainerFramework.Tests
         }
 
         [Fact]
+        public void ManifestLookupsAnswerWhileAnotherThreadReinitializesThem()
+        {
+            var manifest = ScriptableObject.CreateInstance<VManiFest>();
+            var paths = new[] { "ui.ab" };
+            var deps = new[] { new VListData { Data = new List<string> { "common.ab" } } };
+            manifest.InitAssetBundleData(paths, deps);
+            manifest.InitMainFestData(new[] { HeroPath }, paths);
+            using var stop = new CancellationTokenSource();
+            var reinit = Task.Run(() =>
+            {
+                while (!stop.IsCancellationRequested)
+                {
+                    manifest.InitAssetBundleData(paths, deps);
+                    manifest.InitMainFestData(new[] { HeroPath }, paths);
+                }
+            });
+            try
+            {
+                var until = DateTime.UtcNow.AddSeconds(2);
+                while (DateTime.UtcNow < until)
+                {
+                    Assert.Equal(deps[0].Data, manifest.GetDependencies("ui.ab"));
+                    Assert.Equal("ui.ab", manifest.GetABnameByAssetPath(HeroPath));
+                }
+            }
+            finally
+            {
+                stop.Cancel();
+                reinit.Wait();
+            }
+        }
+
+        [Fact]
         public void WrongOffsetOrMissingBundleLeavesNoReference()
         {
             var files = HeroBundles(offset: 16);
