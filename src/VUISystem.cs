@@ -261,6 +261,8 @@ namespace VContainerFramework.Framework
             // Sorts below the popups on the same layer so it dims what is behind them while they
             // stay clickable.
             maskCanvas.sortingOrder = -1;
+            // A nested canvas is hit-tested only by its own raycaster, so the mask can take clicks.
+            _popupMask.AddComponent<GraphicRaycaster>();
 
             var button = _popupMask.AddComponent<Button>();
             button.onClick.AddListener(OnPopupMaskClick);
@@ -317,8 +319,10 @@ namespace VContainerFramework.Framework
                 text.color = Color.white;
             }
 
-            // Its own canvas lets the overlay sort on its own within the top layer.
+            // Its own canvas lets the overlay sort on its own within the top layer; its own raycaster
+            // lets its image block input to the views below.
             _loadingOverlay.AddComponent<Canvas>();
+            _loadingOverlay.AddComponent<GraphicRaycaster>();
         }
         public void RegisterUI(VUIStageId stageId, StageConfig config)
         {

@@ -62,6 +62,8 @@ namespace VContainerFramework.Tests
             {
                 var opening = ui.OpenAsync(VUIStageId.LoginPanel, VUIParam.Create().Set("user", "ann"));
                 Assert.True(LaunchObject.Find("LoadingOverlay").activeSelf);
+                // The stand-in does no hit testing; a nested canvas is hit only through its own raycaster.
+                Assert.NotNull(LaunchObject.Find("LoadingOverlay").GetComponent<GraphicRaycaster>());
                 await opening;
                 Assert.False(LaunchObject.Find("LoadingOverlay").activeSelf);
                 var login = ui.GetUI<LoginPanel>();
@@ -85,6 +87,7 @@ namespace VContainerFramework.Tests
                 Assert.True(mask.activeSelf);
                 Assert.Same(popup.transform.parent, mask.transform.parent);
                 Assert.Equal(4, mask.GetComponent<Canvas>().sortingOrder);
+                Assert.NotNull(mask.GetComponent<GraphicRaycaster>());
                 mask.GetComponent<Button>().onClick.Invoke();
                 Assert.Equal(1, popup.MaskClicks);
 
