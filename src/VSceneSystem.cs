@@ -192,6 +192,12 @@ namespace VContainerFramework.Framework
             }
             if (loaded?.Asset != null)
             {
+                // An overlapping preload of the same id may have cached its handle during the await.
+                if (_prefabCache.ContainsKey(sceneId))
+                {
+                    loaded.Release();
+                    return;
+                }
                 _prefabCache[sceneId] = loaded;
                 if (loaded.Asset is GameObject go && go.GetComponent<VSceneBase>() == null)
                 {
