@@ -7,10 +7,10 @@ namespace VContainerFramework.Framework.SceneSpatial
     {
         /// <summary>
         /// Serialized version stamp compared against CurrentSettingsVersion, so an asset saved
-        /// before the stamp existed can be upgraded once. Hidden so the inspector cannot move it by
-        /// hand.
+        /// before the stamp existed can be upgraded once: such an asset has no value for it and keeps
+        /// this initial 0. Hidden so the inspector cannot move it by hand.
         /// </summary>
-        [SerializeField] [HideInInspector] private int _settingsVersion = 1;
+        [SerializeField] [HideInInspector] private int _settingsVersion;
 
         public string MapIdOverride = string.Empty;
         public Vector2 OriginXZ = Vector2.zero;
