@@ -895,7 +895,7 @@ namespace VContainerFramework.Framework.SceneSpatial
                         };
 
                         Graphics.RenderMeshIndirect(
-                            ref renderParams,
+                            in renderParams,
                             resource.Mesh,
                             group.IndirectArgumentsBuffer,
                             1,
@@ -933,7 +933,7 @@ namespace VContainerFramework.Framework.SceneSpatial
                         };
 
                         Graphics.RenderMeshIndirect(
-                            ref renderParams,
+                            in renderParams,
                             resource.Mesh,
                             group.ShadowIndirectArgumentsBuffer,
                             1,
