@@ -16,7 +16,7 @@ namespace VContainerFramework.Framework
         private float _lastRefresh;
         private const float RefreshInterval = 0.3f;
 
-        private List<(string name, int refs, int gameRefs, bool resident, float remainSec)> _bundles;
+        private List<(string name, int refs, int assetCount, bool resident, float recycleBinPutInTime)> _bundles;
         private List<(string path, int refs, string bundleName)> _assets;
         private int _bundleCount, _assetCount, _totalRefs;
 
@@ -140,13 +140,13 @@ namespace VContainerFramework.Framework
             {
                 // Only packages with a nonzero stamp and no references count as awaiting
                 // collection. This matches the red dot rule in the packages panel.
-                if (_bundles[i].remainSec > 0 && _bundles[i].refs <= 0)
+                if (_bundles[i].recycleBinPutInTime > 0 && _bundles[i].refs <= 0)
                 {
-                    // remainSec is read here as a realtimeSinceStartup timestamp, and 8.0f is
+                    // recycleBinPutInTime is a realtimeSinceStartup timestamp, and 8.0f is
                     // subtracted from the time elapsed since it. For example, a stamp of 100 at
                     // now = 105 gives 3.0s. Rows already past the 8 seconds are skipped. When
                     // several rows qualify, the soonest sets the text.
-                    float remain = 8.0f - (now - _bundles[i].remainSec);
+                    float remain = 8.0f - (now - _bundles[i].recycleBinPutInTime);
                     if (remain > 0 && remain < soonest) { soonest = remain; nextCollect = $"{remain:F1}s"; }
                 }
             }
@@ -188,10 +188,10 @@ namespace VContainerFramework.Framework
 
                 // 状态点
                 Color dot;
-                // The checks run in priority order. Awaiting collection wins over game references,
+                // The checks run in priority order. Awaiting collection wins over loaded assets,
                 // which win over resident. Reordering them changes which colour a row shows.
-                if (b.remainSec > 0 && b.refs <= 0) dot = Red;
-                else if (b.gameRefs > 0) dot = Green;
+                if (b.recycleBinPutInTime > 0 && b.refs <= 0) dot = Red;
+                else if (b.assetCount > 0) dot = Green;
                 else if (b.resident) dot = Cyan;
                 else dot = Gray;
                 GUI.color = dot;
@@ -203,11 +203,11 @@ namespace VContainerFramework.Framework
                 _row.normal.textColor = dot;
                 GUI.Label(new Rect(18, ry, rw - 222, ROW_H), b.name ?? "-", _row);
                 GUI.Label(new Rect(rw - 200, ry, 38, ROW_H), b.refs.ToString(), _row);
-                GUI.Label(new Rect(rw - 160, ry, 56, ROW_H), b.gameRefs.ToString(), _row);
+                GUI.Label(new Rect(rw - 160, ry, 56, ROW_H), b.assetCount.ToString(), _row);
                 GUI.Label(new Rect(rw - 102, ry, 30, ROW_H), b.resident ? "✓" : "", _row);
                 // This shows the seconds left, as the header does. A zero stamp leaves the cell
                 // blank.
-                string countdown = b.remainSec > 0 ? $"{8.0f - (Time.realtimeSinceStartup - b.remainSec):F1}s" : "";
+                string countdown = b.recycleBinPutInTime > 0 ? $"{8.0f - (Time.realtimeSinceStartup - b.recycleBinPutInTime):F1}s" : "";
                 GUI.Label(new Rect(rw - 70, ry, 68, ROW_H), countdown, _row);
             }
             GUI.EndScrollView();
