@@ -13,7 +13,7 @@ namespace VContainerFramework.Framework
         private const int MaxRetries = 30;
         private Vector2 _scrollBundles;
         private Vector2 _scrollAssets;
-        private float _lastRefresh;
+        private float _lastRefresh = float.NegativeInfinity;
         private const float RefreshInterval = 0.3f;
 
         private List<(string name, int refs, int assetCount, bool resident, float recycleBinPutInTime)> _bundles;
@@ -91,8 +91,9 @@ namespace VContainerFramework.Framework
             if (!_show || _system == null) return;
             // Refresh runs at most once every RefreshInterval seconds of real time, so the lists
             // are snapshots. It uses the unscaled clock, so refreshes continue while timeScale is
-            // zero. It also runs only while the overlay is shown, so the first open fills the
-            // lists before any panel reads them.
+            // zero. It also runs only while the overlay is shown, and _lastRefresh starts at negative
+            // infinity, so the first open fills the lists before any panel reads them, even in the
+            // first RefreshInterval after startup.
             if (Time.realtimeSinceStartup - _lastRefresh > RefreshInterval) Refresh();
 
             // Two equal columns share the width left after 24 px of margins and gap. For example,
