@@ -94,7 +94,6 @@ namespace VContainerFramework.Framework
             }
 
             byte flag = packet.Flag();
-            packet.Opcode();
 
             // Flag bit 0 clear marks an ordinary message; packets with the bit set are not
             // dispatched here.

@@ -49,8 +49,7 @@ namespace VContainerFramework.Framework
         {
             this.tcpClient = tcpClient;
             this.parser = new PacketParser(this.recvBuffer);
-            IPEndPoint ipEndPoint = (IPEndPoint)this.tcpClient.Client.RemoteEndPoint;
-            this.RemoteAddress = ipEndPoint;
+            this.RemoteAddress = (IPEndPoint)this.tcpClient.Client.RemoteEndPoint;
         }
 
         public override void Start()

@@ -117,8 +117,7 @@ namespace VContainerFramework.Framework
         {
             lock (this.channelGate)
             {
-                TChannel channel = null;
-                this.idChannels.TryGetValue(ipPort, out channel);
+                this.idChannels.TryGetValue(ipPort, out TChannel channel);
                 return channel;
             }
         }

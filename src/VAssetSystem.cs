@@ -1005,8 +1005,7 @@ namespace VContainerFramework.Framework {
                     }
                 } else {
                     string p = _abBasePath + abName;
-                    ulong offset = _encryptOffset;
-                    var cr = AssetBundle.LoadFromFileAsync(p, 0, offset);
+                    var cr = AssetBundle.LoadFromFileAsync(p, 0, _encryptOffset);
                     lock (_bundles) { info.Request = cr; }
                     await AwaitAsyncOp(cr, 30f, "加载 AssetBundle，AssetBundle=" + abName + "，路径=" + p);
                     onProgress?.Invoke(1f);

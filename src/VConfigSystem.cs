@@ -182,10 +182,8 @@ namespace VContainerFramework.Framework
 
         public void PreloadAll<T>()
         {
-            var all = GetAllConfigs<T>();
-            if (all == null) return;
             // Calling GetAllConfigs already decodes and caches every row.
-            for (int i = 0; i < all.Length; i++) { }
+            GetAllConfigs<T>();
         }
 
         public bool IsConfigLoaded<T>()
