@@ -16,7 +16,7 @@ namespace VContainerFramework.Framework
 	public class WebChannel: AChannel
 	{
 		private readonly PacketParser parser;
-		private readonly WebSocket tcpClient;
+		private readonly WebSocket webSocket;
 		private bool connectInvocationInProgress;
 		private bool closeAfterConnectInvocation;
 		private bool sendPumpRunning;
@@ -27,16 +27,16 @@ namespace VContainerFramework.Framework
 		private readonly NetworkReceiveBuffer recvBuffer = new NetworkReceiveBuffer();
 		private readonly Queue<byte[]> sendQueue = new Queue<byte[]>();
 
-		public WebChannel(WebSocket tcpClient, IPEndPoint ipEndPoint, WebService service) : base(service, ipEndPoint, ChannelType.Connect)
+		public WebChannel(WebSocket webSocket, IPEndPoint ipEndPoint, WebService service) : base(service, ipEndPoint, ChannelType.Connect)
 		{
-			this.tcpClient = tcpClient;
+			this.webSocket = webSocket;
 			this.parser = new PacketParser(this.recvBuffer);
 			this.RemoteAddress = ipEndPoint;
 		}
 		
-		public WebChannel(WebSocket tcpClient, string host, int port, WebService service) : base(service, host, port, ChannelType.Connect)
+		public WebChannel(WebSocket webSocket, string host, int port, WebService service) : base(service, host, port, ChannelType.Connect)
 		{
-			this.tcpClient = tcpClient;
+			this.webSocket = webSocket;
 			this.parser = new PacketParser(this.recvBuffer);
 		}
 
@@ -132,30 +132,30 @@ namespace VContainerFramework.Framework
 
 		private void BindWebSocketEvents()
 		{
-			if (this.tcpClient == null)
+			if (this.webSocket == null)
 			{
 				return;
 			}
 
 			// Unbinding first keeps a repeated bind from attaching each handler twice.
 			this.UnbindWebSocketEvents();
-			this.tcpClient.OnOpen += this.ConnectSucceeded;
-			this.tcpClient.OnMessage += this.StartRecv;
-			this.tcpClient.OnClose += this.SocketOnClose;
-			this.tcpClient.OnError += this.SocketOnError;
+			this.webSocket.OnOpen += this.ConnectSucceeded;
+			this.webSocket.OnMessage += this.StartRecv;
+			this.webSocket.OnClose += this.SocketOnClose;
+			this.webSocket.OnError += this.SocketOnError;
 		}
 
 		private void UnbindWebSocketEvents()
 		{
-			if (this.tcpClient == null)
+			if (this.webSocket == null)
 			{
 				return;
 			}
 
-			this.tcpClient.OnOpen -= this.ConnectSucceeded;
-			this.tcpClient.OnMessage -= this.StartRecv;
-			this.tcpClient.OnClose -= this.SocketOnClose;
-			this.tcpClient.OnError -= this.SocketOnError;
+			this.webSocket.OnOpen -= this.ConnectSucceeded;
+			this.webSocket.OnMessage -= this.StartRecv;
+			this.webSocket.OnClose -= this.SocketOnClose;
+			this.webSocket.OnError -= this.SocketOnError;
 		}
 
 		private void ConnectAsync()
@@ -175,7 +175,7 @@ namespace VContainerFramework.Framework
 
 			try
 			{
-				this.tcpClient?.ConnectAsync();
+				this.webSocket?.ConnectAsync();
 			}
 			finally
 			{
@@ -201,7 +201,7 @@ namespace VContainerFramework.Framework
 			try
 			{
 				// Close failures are only logged, so dispose never throws from here.
-				this.tcpClient?.CloseAsync();
+				this.webSocket?.CloseAsync();
 			}
 			catch (Exception e)
 			{
@@ -314,7 +314,7 @@ namespace VContainerFramework.Framework
 				{
 					// When the socket is not open, the current frame is dropped and later frames
 					// stay queued until the next Send restarts the pump.
-					if (this.tcpClient == null || this.tcpClient.ReadyState != WebSocketState.Open)
+					if (this.webSocket == null || this.webSocket.ReadyState != WebSocketState.Open)
 					{
 						lock (this.sendGate)
 						{
@@ -325,7 +325,7 @@ namespace VContainerFramework.Framework
 						return;
 					}
 
-					this.tcpClient.SendAsync(frame);
+					this.webSocket.SendAsync(frame);
 				}
 			}
 			catch (Exception e)
@@ -354,7 +354,7 @@ namespace VContainerFramework.Framework
 			{
 				byte[] messageByte = args.RawData;
 				// Empty payloads and messages after the socket leaves Open are ignored.
-				if (this.tcpClient.ReadyState != WebSocketState.Open || messageByte.Length == 0)
+				if (this.webSocket.ReadyState != WebSocketState.Open || messageByte.Length == 0)
 				{
 					//服务器断开
 					return;
