@@ -147,7 +147,7 @@ namespace VContainerFramework.Framework
                     // subtracted from the time elapsed since it. For example, a stamp of 100 at
                     // now = 105 gives 3.0s. Rows already past the 8 seconds are skipped. When
                     // several rows qualify, the soonest sets the text.
-                    float remain = 8.0f - (now - _bundles[i].recycleBinPutInTime);
+                    float remain = SecondsLeft(now, _bundles[i].recycleBinPutInTime);
                     if (remain > 0 && remain < soonest) { soonest = remain; nextCollect = $"{remain:F1}s"; }
                 }
             }
@@ -155,6 +155,9 @@ namespace VContainerFramework.Framework
             GUI.Label(new Rect(x + 8, y + 6, w - 16, HEADER_H - 12),
                 $"<b>AB包: {_bundleCount}</b>  |  <b>资源: {_assetCount}</b>  |  <b>总引用: {_totalRefs}</b>  |  下次回收: {nextCollect}  |  <color=#888>F12</color>", _title);
         }
+
+        /// <summary>Seconds until a bundle put in the recycle bin at the stamp is collected.</summary>
+        private static float SecondsLeft(float now, float recycleBinPutInTime) => 8.0f - (now - recycleBinPutInTime);
 
         private void DrawBundlesPanel(float x, float y, float w, float h)
         {
@@ -208,7 +211,7 @@ namespace VContainerFramework.Framework
                 GUI.Label(new Rect(rw - 102, ry, 30, ROW_H), b.resident ? "✓" : "", _row);
                 // This shows the seconds left, as the header does. A zero stamp leaves the cell
                 // blank.
-                string countdown = b.recycleBinPutInTime > 0 ? $"{8.0f - (Time.realtimeSinceStartup - b.recycleBinPutInTime):F1}s" : "";
+                string countdown = b.recycleBinPutInTime > 0 ? $"{SecondsLeft(Time.realtimeSinceStartup, b.recycleBinPutInTime):F1}s" : "";
                 GUI.Label(new Rect(rw - 70, ry, 68, ROW_H), countdown, _row);
             }
             GUI.EndScrollView();
